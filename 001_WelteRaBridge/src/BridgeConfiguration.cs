@@ -3,6 +3,7 @@ namespace WelteRa.Bridge;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using WelteRa.Shared.Contracts;
 
 internal sealed record BridgeConfiguration(
@@ -14,6 +15,7 @@ internal sealed record BridgeConfiguration(
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
+    [JsonIgnore]
     public Uri ServerUri
     {
         get
@@ -29,6 +31,7 @@ internal sealed record BridgeConfiguration(
     /// <summary>
     /// Only readable on the same machine that protected it, because of LocalMachine scope.
     /// </summary>
+    [JsonIgnore]
     public string Token
         => Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(ProtectedToken), null, DataProtectionScope.LocalMachine));
 

@@ -29,7 +29,7 @@ internal sealed class CaptureListener(BridgePrinter printer, BridgeApiClient api
         {
             try
             {
-                var client = await _listener.AcceptTcpClientAsync(token);
+                var client = await _listener.AcceptTcpClientAsync().WaitAsync(token);
                 // Each connection is handled without being awaited, so a slow sender does not
                 // block new accepts.
                 _ = HandleAsync(client, token);
@@ -54,7 +54,7 @@ internal sealed class CaptureListener(BridgePrinter printer, BridgeApiClient api
             try
             {
                 client.ReceiveTimeout = 30_000;
-                await using var memory = new MemoryStream();
+                using var memory = new MemoryStream();
                 var buffer = new byte[64 * 1024];
                 var stream = client.GetStream();
                 while (true)

@@ -1,6 +1,7 @@
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.WindowsServices;
 
 namespace WelteRa.Agent;
 
@@ -33,6 +34,7 @@ internal sealed record JobStatusRequest(
 internal static class Program
 {
     public const string AgentVersion = "0.5.5";
+    public const string ServiceName = "B-Print Agent";
 
     [STAThread]
     public static async Task<int> Main(string[] args)
@@ -44,7 +46,7 @@ internal static class Program
 
         // Only an interactive launch with no arguments opens the setup window; under the service
         // manager, or with any argument, it falls through to the host.
-        if (Environment.UserInteractive && args.Length == 0)
+        if (!WindowsServiceHelpers.IsWindowsService() && args.Length == 0)
         {
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
