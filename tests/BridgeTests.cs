@@ -1,5 +1,6 @@
 namespace WelteRa.Tests;
 
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -68,6 +69,12 @@ public sealed class BridgeTests(StandIns standIns)
             // The error reaches the server with the next heartbeat, 30 s later.
             StandIns.Until(() => standIns.State().GetProperty("bridges").EnumerateArray().Single(bridge => bridge.GetProperty("id").GetString() == configuration.BridgeId)
                 .GetProperty("lastError").GetString()!.Contains($"La cola '{queue}' no generó un PDF."));
+            // Switched to RAW on the same port, the PDF listener gives way to a RAW one.
+            (await standIns.Http.PutAsJsonAsync($"{standIns.Url}/admin/printers/{printer}", new { captureMode = "RAW" })).EnsureSuccessStatusCode();
+            StandIns.Until(() => File.ReadAllText(Path.Combine(standIns.Spooler, queue, ".printer.json")).Contains("Generic / Text Only"));
+            Print(port, "texto plano");
+            StandIns.Until(() => standIns.State().GetProperty("jobs").EnumerateArray().Any(job => job.GetProperty("printer").GetString() == printer
+                && job.GetProperty("contentType").GetString() == "application/octet-stream"));
         }
         finally { await worker.StopAsync(default); }
     }

@@ -13,24 +13,30 @@ internal sealed class BridgeWorker(BridgeApiClient api, QueueManager queues, ILo
         {
             try
             {
-                var printers = await api.HeartbeatAsync(_lastError, stoppingToken);
-                // Printers in any other status are skipped, but their existing listeners keep
-                // running.
-                foreach (var printer in printers.Where(item => item.Status == "active"))
+                var reported = _lastError;
+                var printers = await api.HeartbeatAsync(reported, stoppingToken);
+                // Printers in any other status are skipped. A listener whose printer is gone, paused
+                // or changed is stopped first, so that its port is free for the new one.
+                var active = printers.Where(item => item.Status == "active").ToList();
+                foreach (var stale in _listeners.Keys.Except(active.Select(ListenerKey)).ToList())
+                {
+                    await _listeners[stale].DisposeAsync();
+                    _listeners.Remove(stale);
+                }
+                foreach (var printer in active)
                 {
                     await queues.EnsureAsync(printer, stoppingToken);
-                    // A change of port or capture mode gives a new key and starts a second
-                    // listener; the old one is not stopped.
-                    var key = $"{printer.Id}:{printer.BridgePort}:{printer.CaptureMode}";
+                    // A change of port or capture mode gives a new key, and so a new listener.
+                    var key = ListenerKey(printer);
                     if (_listeners.ContainsKey(key)) continue;
                     var listener = new CaptureListener(printer, api, ReportError);
                     listener.Start();
                     _listeners[key] = listener;
                     logger.LogInformation("Cola {Queue} escuchando en 127.0.0.1:{Port}", printer.ServerQueueName, printer.BridgePort);
                 }
-                // Cleared only after a full successful pass, so the next heartbeat reports the
-                // previous failure once.
-                _lastError = null;
+                // Cleared only after a full successful pass, and only if no listener reported a
+                // new failure meanwhile, so the next heartbeat reports each failure once.
+                Interlocked.CompareExchange(ref _lastError, null, reported);
             }
             catch (Exception exception)
             {
@@ -42,6 +48,8 @@ internal sealed class BridgeWorker(BridgeApiClient api, QueueManager queues, ILo
         }
     }
 
+    private static string ListenerKey(BridgePrinter printer) => $"{printer.Id}:{printer.BridgePort}:{printer.CaptureMode}";
+
     private void ReportError(Exception error)
     {
         _lastError = error.Message;
@@ -50,8 +58,9 @@ internal sealed class BridgeWorker(BridgeApiClient api, QueueManager queues, ILo
 
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
-        // Stops each loopback listener and waits for its accept loop before base shutdown.
-        foreach (var listener in _listeners.Values) await listener.DisposeAsync();
+        // Base shutdown ends the heartbeat loop first, so that no listener is added while each
+        // one is stopped and its accept loop awaited.
         await base.StopAsync(cancellationToken);
+        foreach (var listener in _listeners.Values) await listener.DisposeAsync();
     }
 }

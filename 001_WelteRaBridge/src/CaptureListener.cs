@@ -59,7 +59,8 @@ internal sealed class CaptureListener(BridgePrinter printer, BridgeApiClient api
                 var stream = client.GetStream();
                 while (true)
                 {
-                    var read = await stream.ReadAsync(buffer, token);
+                    // ReceiveTimeout holds only for synchronous reads, so the wait is bounded here.
+                    var read = await stream.ReadAsync(buffer, token).AsTask().WaitAsync(TimeSpan.FromMilliseconds(client.ReceiveTimeout), token);
                     // The sender closing the connection marks the end of the job; there is no
                     // length prefix.
                     if (read == 0) break;

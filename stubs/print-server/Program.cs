@@ -137,6 +137,23 @@ app.MapPost("/admin/printers", (Printer body) =>
     return Results.Created($"/admin/state#{printer.Id}", printer);
 });
 
+// In place of the screen that edits a printer: what a bridge sees of it (port, capture mode, status).
+app.MapPut("/admin/printers/{id}", (string id, Printer body) =>
+{
+    lock (gate)
+    {
+        var index = printers.FindIndex(p => p.Id == id);
+        if (index < 0) return Results.NotFound();
+        var old = printers[index];
+        printers[index] = old with
+        {
+            BridgePort = body.BridgePort == 0 ? old.BridgePort : body.BridgePort,
+            CaptureMode = body.CaptureMode ?? old.CaptureMode, Status = body.Status ?? old.Status
+        };
+        return Results.Ok(printers[index]);
+    }
+});
+
 app.MapPost("/admin/printers/{id}/test-page", (string id) =>
 {
     lock (gate)
