@@ -62,7 +62,7 @@ internal static class Program
         try
         {
             var builder = Host.CreateApplicationBuilder(args);
-            builder.Services.AddWindowsService(options => options.ServiceName = "B-Print Agent");
+            builder.Services.AddWindowsService(options => options.ServiceName = ServiceName);
             // The configuration is loaded once here, so a changed config file takes effect only
             // after a restart.
             builder.Services.AddSingleton(AgentConfiguration.Load());
